@@ -228,15 +228,6 @@ namespace PackagerCmd
                 return CommandlineOptions.ExitCodes.MissingEntryPoint;
             }
 
-            // The version is resolved before DstDir is defaulted, so "next" only looks in a DstDir
-            // that was given explicitly.
-            options.Version = GrokVersion(options);
-
-            if (options.Version < 1)
-            {
-                Console.WriteLine("Invalid or missing version argument: version must be supplied > 0");
-                return CommandlineOptions.ExitCodes.MissingRequiredArgument;
-            }
             if (options.DstDir != null)
             {
                 try
@@ -276,6 +267,16 @@ namespace PackagerCmd
                 options.SrcDir = new DirectoryInfo(options.ExeFile.DirectoryName);
             if (options.DstDir == null)
                 options.DstDir = new DirectoryInfo(options.ExeFile.DirectoryName);
+
+            // The version is resolved once DstDir has its default, so "next" looks in the folder
+            // the package is written to.
+            options.Version = GrokVersion(options);
+
+            if (options.Version < 1)
+            {
+                Console.WriteLine("Invalid or missing version argument: version must be supplied > 0");
+                return CommandlineOptions.ExitCodes.MissingRequiredArgument;
+            }
             return CommandlineOptions.ExitCodes.Success;
         }
 
@@ -294,8 +295,6 @@ namespace PackagerCmd
             switch (options.VersionSpec)
             {
                 case "next":
-                    // DstDir may be null here when -d is not given, and then this dereference
-                    // throws.
                     if (!options.DstDir.Exists)
                         return 1;
                     int highest = 0;
@@ -332,7 +331,7 @@ namespace PackagerCmd
             try
             {
                 var attribs = GeneratePackageAttributes(options, pkg, entryPoint);
-                Packager.CreateManifest(pkg, attribs, null);
+                Packager.CreateManifest(pkg, attribs, options.OptionalFiles);
                 SetPackageActions(options, pkg);
             }
             catch(Exception e)
@@ -404,7 +403,7 @@ namespace PackagerCmd
 
         private static void SetPackageActions(IPackagerOptions options, Package package)
         {
-            // Actions must be non-null here, because foreach over a null array throws.
+            if(options.Actions == null) return;
             foreach (var action in options.Actions)
             {
                 // The format is "type:trigger:spec". The spec may itself contain colons, e.g.
@@ -474,10 +473,10 @@ namespace PackagerCmd
         {
             string entryPoint = options.ExeFile.FullName;
             // An entry point under SrcDir is stored relative to it, e.g. "C:\src\bin\app.exe" with
-            // SrcDir "C:\src" gives "bin\app.exe". The +1 drops the separator. The comparison is
-            // case-sensitive and has no folder boundary check.
+            // SrcDir "C:\src" (or "C:\src\") gives "bin\app.exe". The +1 drops the separator. The
+            // comparison is case-sensitive and has no folder boundary check.
             if (entryPoint.StartsWith(options.SrcDir.FullName)) // the entry point is included in package
-                entryPoint = entryPoint.Substring(options.SrcDir.FullName.Length + 1);
+                entryPoint = entryPoint.Substring(options.SrcDir.FullName.TrimEnd(Path.DirectorySeparatorChar).Length + 1);
             else // hackalicious
             {
                 try
@@ -550,9 +549,7 @@ namespace PackagerCmd
                         continue;
                     // Skips the parcel whose name is the tail of the entry point path
                     // (case-insensitive), so the entry point is never omitted even if unchanged.
-                    // IndexOf finds the first match only, so a name that also occurs earlier in
-                    // the path is not skipped.
-                    if (options.ExeFile.FullName.ToLower().IndexOf(p.Name.ToLower()) == options.ExeFile.FullName.Length - p.Name.Length)
+                    if (options.ExeFile.FullName.ToLower().LastIndexOf(p.Name.ToLower()) == options.ExeFile.FullName.Length - p.Name.Length)
                         continue;
                     // Parcels are matched by name, ignoring case, and only FileParcels can be
                     // omitted. A parcel is dropped only when its bytes are identical, so a changed
