@@ -15,7 +15,7 @@ namespace Deploy
     /// </summary>
     public static class Packager
     {
-        public const string ManifestName = "manifest.xml";
+        private const string ManifestName = "manifest.xml";
 
         /// <summary>
         /// A package with one parcel per file under srcDir, named by its path relative to srcDir.
