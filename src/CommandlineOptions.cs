@@ -266,7 +266,7 @@ namespace PackagerCmd
             Optional = true)]
         public bool AllowMissingEntryPoint { get; set; }
 
-        [EnumeratedValueArgument(typeof (string), 'o', LongName = "optional", Description =
+        [ValueArgument(typeof (string), 'o', LongName = "optional", Description =
             "Specify package files which are optional: these files will not overwrite the same-named files if they exist on the client", Optional = true, AllowMultiple = true)]
         public string[] OptionalFiles { get; set; }
 

@@ -75,14 +75,14 @@ namespace CommandLineParser.Arguments
         }
 
         /// <summary>
-        /// The values accepted, separated by ';'; any value when not set
+        /// The values accepted, separated by ';'; none when not set
         /// </summary>
         public string AllowedValues { get; set; }
 
         internal override object Convert(string value)
         {
-            if (AllowedValues != null && !AllowedValues.Split(';').Contains(value))
-                throw new CommandLineException("Value " + value + " is not allowed for argument -" + ShortName + " (allowed: " + AllowedValues.Replace(";", ", ") + ")");
+            if (AllowedValues == null || !AllowedValues.Split(';').Contains(value))
+                throw new CommandLineException("Value " + value + " is not allowed for argument -" + ShortName + " (allowed: " + (AllowedValues ?? "").Replace(";", ", ") + ")");
             return base.Convert(value);
         }
     }
