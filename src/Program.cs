@@ -57,9 +57,9 @@ namespace PackagerCmd
         public static CommandlineOptions.ExitCodes DoInspections(CommandlineOptions options)
         {
             var result = CommandlineOptions.ExitCodes.Success;
-            // Despite its name, this is true once one package has been printed, so the separator
-            // appears only between packages.
-            bool first = false;
+            // True once one package has been printed, so the separator appears only between
+            // packages.
+            bool anyPrinted = false;
             foreach (var f in options.InspectPackageFiles)
             {
                 var pkg = Packager.Load(f.FullName);
@@ -70,11 +70,11 @@ namespace PackagerCmd
                     continue;
                 }
                 
-                if (first)
+                if (anyPrinted)
                 {
                     Console.WriteLine("\n\n=====================\n\n");
                 }
-                first = true;
+                anyPrinted = true;
 
                 Console.WriteLine("Package file: " + f.FullName);
                 Console.WriteLine("  Name:       " + (pkg.Name ?? "(null)"));
@@ -243,9 +243,9 @@ namespace PackagerCmd
             {
                 // if src dir is provided and exe file is full qualified path relative to src dir
                 // they should play nicely
-                string testDir = Path.Combine(options.SrcDir.FullName, options.ExeFile.Name);
-                if (File.Exists(testDir))
-                    options.ExeFile = new FileInfo(testDir);
+                string testFile = Path.Combine(options.SrcDir.FullName, options.ExeFile.Name);
+                if (File.Exists(testFile))
+                    options.ExeFile = new FileInfo(testFile);
 
                 if (!Directory.Exists(options.SrcDir.FullName))
                     return CommandlineOptions.ExitCodes.MissingSourceDir;
@@ -457,9 +457,9 @@ namespace PackagerCmd
                 if (missing.Count() > 0)
                 {
                     Console.WriteLine("WARNING: created package has assembly dependency issues and may not deploy correctly");
-                    foreach (var lac in missing)
+                    foreach (var dependency in missing)
                     {
-                        Console.WriteLine("\t" + lac);
+                        Console.WriteLine("\t" + dependency);
                     }
                     return CommandlineOptions.ExitCodes.MissingAssemblyDependency;
                 }
@@ -506,7 +506,7 @@ namespace PackagerCmd
             try
             {
                 // we have to go through each file and remove files from
-                // the package that are already existent in our missingPackageSrc
+                // the package that are already existent in our relativePackage
 
                 List<string> exclusions = new List<string>();
                 // Excludes must be non-null, because AddRange throws on null and the catch below
@@ -517,20 +517,20 @@ namespace PackagerCmd
                 if (options.RelSrc == null)
                     return pkg;
 
-                Package missingPackageSrc = null;
+                Package relativePackage = null;
 
                 // RelSrc may be a folder, which is packaged in memory with the same name, version
-                // and exclusions, or a saved package file. Anything else leaves missingPackageSrc
+                // and exclusions, or a saved package file. Anything else leaves relativePackage
                 // null.
                 if (Directory.Exists(options.RelSrc))
                 {
-                    missingPackageSrc = Packager.PackageFolder(options.PackageName, options.RelSrc, Convert.ToInt32(options.Version), exclusions);
+                    relativePackage = Packager.PackageFolder(options.PackageName, options.RelSrc, Convert.ToInt32(options.Version), exclusions);
                 }
                 else if (File.Exists(options.RelSrc))
                 {
-                    missingPackageSrc = Packager.Load(options.RelSrc);
+                    relativePackage = Packager.Load(options.RelSrc);
                 }
-                if (missingPackageSrc == null)
+                if (relativePackage == null)
                 {
                     Console.WriteLine("Unable to load package from: " + options.RelSrc);
                     // Thrown only to reach the catch below, which turns every failure here into a
@@ -541,7 +541,7 @@ namespace PackagerCmd
 				//remove duplicates from pkg
 
                 List<FileParcel> dups = new List<FileParcel>();
-                foreach (Parcel p in missingPackageSrc.Parcels)
+                foreach (Parcel p in relativePackage.Parcels)
                 {
                     // The manifest is never compared, because each package carries its own
                     // manifest.
