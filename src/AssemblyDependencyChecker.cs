@@ -70,8 +70,7 @@ namespace PackagerCmd
             // Reflection-only loading reads metadata without running code. Failures loading the
             // starting file itself are not caught here, so they reach the caller.
             Assembly source = Assembly.ReflectionOnlyLoadFrom(assemblyFile);
-            AssemblyName[] sourceRefs = source.GetReferencedAssemblies();
-            foreach (AssemblyName dep in sourceRefs)
+            foreach (AssemblyName dep in source.GetReferencedAssemblies())
             {
                 // Marking a name before recursing stops cycles and repeat visits. It is set true
                 // first and only flipped to false if a FileNotFoundException surfaces from the
@@ -111,18 +110,15 @@ namespace PackagerCmd
                 // the caller, which records the name as missing.
                 dependency = Assembly.ReflectionOnlyLoadFrom(depFile);
             }
-            AssemblyName[] movedRefs = dependency.GetReferencedAssemblies();
-            foreach (AssemblyName dep in movedRefs)
+            foreach (AssemblyName dep in dependency.GetReferencedAssemblies())
             {
                 // Shares the visited map with ListFileDeps, so a name reached by either path is
                 // processed once.
                 if (_deps.Keys.Contains(dep.FullName)) continue;
                 _deps[dep.FullName] = true;
-                string depFile = null;
                 try
                 {
-                    AssemblyName dependencyBySimpName = new AssemblyName(dep.FullName);
-                    depFile = Path.Combine(_rootFolder, dependencyBySimpName.Name + ".dll");
+                    string depFile = Path.Combine(_rootFolder, dep.Name + ".dll");
                     // A same-named DLL next to the root assembly takes precedence over runtime
                     // resolution. Its version is not compared with the requested full name.
                     if (File.Exists(depFile)) {

@@ -371,7 +371,7 @@ namespace PackagerCmd
             attribs[PackageManifest.PackageAttributes.executable.ToString()] = entryPoint;
             attribs[PackageManifest.PackageAttributes.type.ToString()] = options.PackageType.ToString();
 
-            if(options.PackageType == Deploy.PackageManifest.PackageTypes.hosted)
+            if(options.PackageType == PackageManifest.PackageTypes.hosted)
                 SetHostedPackageSignal(options, attribs, package);
 
             return attribs;
@@ -428,8 +428,8 @@ namespace PackagerCmd
             var signal = new HostedPackageMessage()
                 {
                     Identifier = options.HostedSignalIdentifier ?? package.Name,
-                    Protocol = GIPC.GIPCBase.Protocols.NamedPipe,
-                    MessageType = ChilliAgent.HostedPackageMessage.MessageTypes.Text,
+                    Protocol = GIPCBase.Protocols.NamedPipe,
+                    MessageType = HostedPackageMessage.MessageTypes.Text,
                 };
             attribs[PackageManifest.PackageAttributes.hostsignal.ToString()] = signal.Descriptor;
         }
@@ -512,7 +512,7 @@ namespace PackagerCmd
                 // Excludes must be non-null, because AddRange throws on null and the catch below
                 // would turn that into a null package.
                 exclusions.AddRange(options.Excludes);
-                Package pkg = Packager.PackageFolder(options.PackageName, options.SrcDir.FullName, Convert.ToInt32(options.Version), exclusions);
+                Package pkg = Packager.PackageFolder(options.PackageName, options.SrcDir.FullName, options.Version, exclusions);
 
                 if (options.RelSrc == null)
                     return pkg;
@@ -524,7 +524,7 @@ namespace PackagerCmd
                 // null.
                 if (Directory.Exists(options.RelSrc))
                 {
-                    relativePackage = Packager.PackageFolder(options.PackageName, options.RelSrc, Convert.ToInt32(options.Version), exclusions);
+                    relativePackage = Packager.PackageFolder(options.PackageName, options.RelSrc, options.Version, exclusions);
                 }
                 else if (File.Exists(options.RelSrc))
                 {
